@@ -78,7 +78,18 @@ namespace BrainChild.Nlp.Juman
       jumanProcess = Process.Start(sinfo);
       
       // Connection to local server
-      clientConnection = new TcpClient("localhost", (int)portNumber);
+      // The new process may not listen yet, so refused tries repeat for a few seconds.
+      for(var tries = 1; this.clientConnection == null; tries++)
+      {
+        try
+        {
+          clientConnection = new TcpClient("localhost", (int)portNumber);
+        }
+        catch (SocketException) when (tries < 50)
+        {
+          System.Threading.Thread.Sleep(100);
+        }
+      }
       // Reader and writer share one stream and both use Shift_JIS; characters it cannot encode are
       // replaced when written.
       this.clientReader = new StreamReader(this.clientConnection.GetStream(), System.Text.Encoding.GetEncoding("Shift_JIS"));
