@@ -79,7 +79,18 @@ namespace BrainChild.Nlp.Knp
       knpProcess = Process.Start(sinfo);
       
       // Connection to local server
-      clientConnection = new TcpClient("localhost", (int)portNumber);
+      // The new process may not listen yet, so refused tries repeat for a few seconds.
+      for(var tries = 1; this.clientConnection == null; tries++)
+      {
+        try
+        {
+          clientConnection = new TcpClient("localhost", (int)portNumber);
+        }
+        catch (SocketException) when (tries < 50)
+        {
+          System.Threading.Thread.Sleep(100);
+        }
+      }
       // Reader and writer share one stream and both use Shift_JIS; characters it cannot encode are
       // replaced when written.
       this.clientReader = new StreamReader(this.clientConnection.GetStream(), System.Text.Encoding.GetEncoding("Shift_JIS"));
@@ -225,19 +236,23 @@ namespace BrainChild.Nlp.Knp
     {
       var results = new List<string>();
       
-      // Each text is written as one line; the reply is read until the first line equal to EOS.
+      // Each text is written as one line; one parse, closed by its EOS line, is read for each EOS
+      // line written, and at least one.
       foreach(var text in texts)
         this.clientWriter.WriteLine(text);
       clientWriter.Flush();
       
-      var itr = string.Empty;
-      while((itr = clientReader.ReadLine()) != "EOS"){
-        results.Add(itr);
-      }
+      for(var count = Math.Max(1, texts.Count(text => text == "EOS")); count > 0; count--)
+      {
+        var itr = string.Empty;
+        while((itr = clientReader.ReadLine()) != "EOS"){
+          results.Add(itr);
+        }
       
-      // The loop stops on the EOS line without keeping it, so it is added back to mark the end of
-      // the result.
-      results.Add("EOS");
+        // The loop stops on the EOS line without keeping it, so it is added back to mark the end of
+        // each parse.
+        results.Add("EOS");
+      }
       return results.ToArray();
     }
     
@@ -254,12 +269,15 @@ namespace BrainChild.Nlp.Knp
         this.clientWriter.WriteLine(text);
       clientWriter.Flush();
       
-      var itr = string.Empty;
-      while((itr = clientReader.ReadLine()) != "EOS"){
-        results.Add(itr);
-      }
+      for(var count = Math.Max(1, texts.Count(text => text == "EOS")); count > 0; count--)
+      {
+        var itr = string.Empty;
+        while((itr = clientReader.ReadLine()) != "EOS"){
+          results.Add(itr);
+        }
       
-      results.Add("EOS");
+        results.Add("EOS");
+      }
       return results.ToArray();
     }
     

@@ -100,8 +100,8 @@ namespace BrainChild.Nlp.Knp
         /// <returns>構文解析した文を返します。</returns>
         public string[] ParseByString(System.Collections.Generic.IEnumerable<string> texts)
         {
-            // All texts go through one Juman request, and KNP returns lines up to and including
-            // the first EOS line.
+            // All texts go through one Juman request, and KNP returns one parse for each EOS line
+            // of Juman's output.
             var anas = this.jumanClient.ParseByString(texts);
             return this.knpClient.ParseByString(anas);
         }
