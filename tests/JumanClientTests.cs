@@ -34,6 +34,14 @@ namespace BrainChild.Nlp.Tests
       return (uint)port;
     }
 
+    /// <summary>
+    /// 非公開フィールドの値を返します。
+    /// </summary>
+    public static object Field(object owner, string name)
+    {
+      return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+    }
+
     [Fact]
     public void LocalServerAnalysesJapaneseText()
     {
@@ -82,7 +90,7 @@ namespace BrainChild.Nlp.Tests
     {
       var port = FreePort();
       var client = Juman.Client.CreateLocalServer(port, JumanPath);
-      var process = (Process)typeof(Juman.Client).GetField("jumanProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+      var process = (Process)Field(client, "jumanProcess");
       client.Dispose();
       Assert.True(process.WaitForExit(5000));
       using(var next = Juman.Client.CreateLocalServer(port, JumanPath))

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace BrainChild.Nlp.Tests
@@ -66,7 +65,7 @@ namespace BrainChild.Nlp.Tests
     public void DisposeKillsServer()
     {
       var client = Knp.Client.CreateLocalServer(JumanClientTests.FreePort(), KnpPath);
-      var process = (Process)typeof(Knp.Client).GetField("knpProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+      var process = (Process)JumanClientTests.Field(client, "knpProcess");
       client.Dispose();
       Assert.True(process.WaitForExit(5000));
     }
