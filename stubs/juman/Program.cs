@@ -5,10 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace BrainChild.Nlp.Stubs.Juman
 {
@@ -23,52 +20,39 @@ namespace BrainChild.Nlp.Stubs.Juman
     /// <param name="args">サーバの引数です。</param>
     public static void Main(string[] args)
     {
-      var port = int.Parse(args[Array.IndexOf(args, "-N") + 1]);
-      var listener = new TcpListener(IPAddress.Loopback, port);
-      listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-      listener.Start();
-      while(true)
-      {
-        var connection = listener.AcceptTcpClient();
-        new Thread(() => Serve(connection)).Start();
-      }
+      Server.Listen(args, "200 Running JUMAN version: 7.0 (stand-in)", Serve);
     }
 
     /// <summary>
     /// 一つの接続に応答します。
     /// </summary>
-    /// <param name="connection">クライアントとの接続です。</param>
-    static void Serve(TcpClient connection)
+    /// <param name="reader">クライアントからの受信です。</param>
+    /// <param name="writer">クライアントへの送信です。</param>
+    static void Serve(StreamReader reader, StreamWriter writer)
     {
-      using(connection)
+      string command;
+      while((command = reader.ReadLine()) != null)
       {
-        var reader = new StreamReader(connection.GetStream(), Encoding.GetEncoding("Shift_JIS"));
-        var writer = new StreamWriter(connection.GetStream(), Encoding.GetEncoding("Shift_JIS")) { AutoFlush = true };
-        writer.WriteLine("200 Running JUMAN version: 7.0 (stand-in)");
-        string command;
-        while((command = reader.ReadLine()) != null)
+        if(command.StartsWith("QUIT"))
         {
-          if(command.StartsWith("QUIT"))
-          {
-            writer.WriteLine("205 Quit");
-            return;
-          }
-          if(!command.StartsWith("RUN"))
-          {
-            writer.WriteLine("500 Unknown command");
-            continue;
-          }
-          writer.WriteLine("200 OK");
-
-          // The text ends at a line holding a vertical tab; the answer ends with the same line.
-          var lines = new List<string>();
-          string line;
-          while((line = reader.ReadLine()) != null && line != "\v")
-            lines.Add(line);
-          foreach(var result in Analyse(lines))
-            writer.WriteLine(result);
-          writer.WriteLine("\v");
+          writer.WriteLine("205 Quit");
+          return;
         }
+        if(!command.StartsWith("RUN"))
+        {
+          writer.WriteLine("500 Unknown command");
+          continue;
+        }
+        writer.WriteLine("200 OK");
+
+        // The text ends at a line holding a vertical tab; the answer ends with the same line.
+        var lines = new List<string>();
+        string line;
+        while((line = reader.ReadLine()) != null && line != "\v")
+          lines.Add(line);
+        foreach(var result in Analyse(lines))
+          writer.WriteLine(result);
+        writer.WriteLine("\v");
       }
     }
 

@@ -5,10 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 
 namespace BrainChild.Nlp.Stubs.Knp
 {
@@ -28,71 +24,58 @@ namespace BrainChild.Nlp.Stubs.Knp
     /// <param name="args">サーバの引数です。</param>
     public static void Main(string[] args)
     {
-      var port = int.Parse(args[Array.IndexOf(args, "-N") + 1]);
-      var listener = new TcpListener(IPAddress.Loopback, port);
-      listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-      listener.Start();
-      while(true)
-      {
-        var connection = listener.AcceptTcpClient();
-        new Thread(() => Serve(connection)).Start();
-      }
+      Server.Listen(args, "200 Running KNP (stand-in)", Serve);
     }
 
     /// <summary>
     /// 一つの接続に応答します。
     /// </summary>
-    /// <param name="connection">クライアントとの接続です。</param>
-    static void Serve(TcpClient connection)
+    /// <param name="reader">クライアントからの受信です。</param>
+    /// <param name="writer">クライアントへの送信です。</param>
+    static void Serve(StreamReader reader, StreamWriter writer)
     {
-      using(connection)
+      string line;
+      while((line = reader.ReadLine()) != null && !line.StartsWith("RUN"))
       {
-        var reader = new StreamReader(connection.GetStream(), Encoding.GetEncoding("Shift_JIS"));
-        var writer = new StreamWriter(connection.GetStream(), Encoding.GetEncoding("Shift_JIS")) { AutoFlush = true };
-        writer.WriteLine("200 Running KNP (stand-in)");
-        string line;
-        while((line = reader.ReadLine()) != null && !line.StartsWith("RUN"))
+        if(line.StartsWith("QUIT"))
         {
-          if(line.StartsWith("QUIT"))
-          {
-            writer.WriteLine("205 Quit");
-            return;
-          }
-          writer.WriteLine("500 Unknown command");
+          writer.WriteLine("205 Quit");
+          return;
         }
-        if(line == null) return;
-        writer.WriteLine("200 OK");
+        writer.WriteLine("500 Unknown command");
+      }
+      if(line == null) return;
+      writer.WriteLine("200 OK");
 
-        // From here on, Juman's lines come in, one sentence up to each EOS.
-        var sentence = new List<string>();
-        var count = 0;
-        while((line = reader.ReadLine()) != null)
+      // From here on, Juman's lines come in, one sentence up to each EOS.
+      var sentence = new List<string>();
+      var count = 0;
+      while((line = reader.ReadLine()) != null)
+      {
+        if(line != "EOS")
         {
-          if(line != "EOS")
-          {
-            sentence.Add(line);
-            continue;
-          }
-          var bunsetsu = new List<List<string>>();
-          foreach(var morpheme in sentence)
-          {
-            var fields = morpheme.Split(' ');
-            if(bunsetsu.Count == 0 || fields.Length < 4 || !attached.Contains(fields[3]))
-              bunsetsu.Add(new List<string>());
-            bunsetsu[bunsetsu.Count - 1].Add(morpheme);
-          }
-          writer.WriteLine("# S-ID:{0}", ++count);
-          for(var i = 0; i < bunsetsu.Count; i++)
-          {
-            var head = i + 1 < bunsetsu.Count ? i + 1 : -1;
-            writer.WriteLine("* {0}D", head);
-            writer.WriteLine("+ {0}D", head);
-            foreach(var morpheme in bunsetsu[i])
-              writer.WriteLine(morpheme);
-          }
-          writer.WriteLine("EOS");
-          sentence.Clear();
+          sentence.Add(line);
+          continue;
         }
+        var bunsetsu = new List<List<string>>();
+        foreach(var morpheme in sentence)
+        {
+          var fields = morpheme.Split(' ');
+          if(bunsetsu.Count == 0 || fields.Length < 4 || !attached.Contains(fields[3]))
+            bunsetsu.Add(new List<string>());
+          bunsetsu[bunsetsu.Count - 1].Add(morpheme);
+        }
+        writer.WriteLine("# S-ID:{0}", ++count);
+        for(var i = 0; i < bunsetsu.Count; i++)
+        {
+          var head = i + 1 < bunsetsu.Count ? i + 1 : -1;
+          writer.WriteLine("* {0}D", head);
+          writer.WriteLine("+ {0}D", head);
+          foreach(var morpheme in bunsetsu[i])
+            writer.WriteLine(morpheme);
+        }
+        writer.WriteLine("EOS");
+        sentence.Clear();
       }
     }
   }
