@@ -85,8 +85,9 @@ namespace BrainChild.Nlp.Stubs.Juman
             continue;
           }
           // mecab gives: surface TAB 品詞,細分類,活用型,活用形,原形,読み,意味情報
-          var surface = row.Split('\t')[0];
-          var f = row.Split('\t')[1].Split(new[] { ',' }, 7);
+          var parts = row.Split('\t');
+          var surface = parts[0];
+          var f = parts[1].Split(new[] { ',' }, 7);
           results.Add(string.Format("{0} {1} {2} {3} 0 {4} 0 {5} 0 {6} 0 {7}",
             surface, f[5] == "*" ? surface : f[5], f[4] == "*" ? surface : f[4],
             f[0], f[1], f[2], f[3], f[6] == "*" ? "NIL" : "\"" + f[6] + "\""));
