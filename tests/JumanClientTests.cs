@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // The clients keep static singletons, so the tests run one at a time.
@@ -42,6 +44,30 @@ namespace BrainChild.Nlp.Tests
       return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
     }
 
+    /// <summary>
+    /// 挨拶とRUNに200で答えたあと、結果を送らずに送信側を閉じるサーバを立て、そのポート番号を返します。
+    /// </summary>
+    public static uint ClosingServer()
+    {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      new Thread(() =>
+      {
+        using(var connection = listener.AcceptTcpClient())
+        {
+          var reader = new StreamReader(connection.GetStream());
+          var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true };
+          writer.WriteLine("200 Running");
+          reader.ReadLine();
+          writer.WriteLine("200 OK");
+          connection.Client.Shutdown(SocketShutdown.Send);
+          reader.ReadToEnd();
+        }
+        listener.Stop();
+      }) { IsBackground = true }.Start();
+      return (uint)((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     [Fact]
     public void LocalServerAnalysesJapaneseText()
     {
@@ -64,7 +90,16 @@ namespace BrainChild.Nlp.Tests
         var lines = remote.ParseByString("猫が好きだ。", "今日は良い天気です。");
         Assert.Equal(new[] { "猫", "が", "好きだ", "。", "EOS", "今日", "は", "良い", "天気", "です", "。", "EOS" },
                      lines.Select(line => line.Split(' ')[0]));
+        remote.Dispose();
+        Assert.Same(local, Juman.Client.CreateLocalServer(port, JumanPath));
       }
+    }
+
+    [Fact]
+    public void ParseByStringThrowsWhenServerClosesEarly()
+    {
+      using(var client = Juman.Client.ConnectRemoteServer("localhost", ClosingServer()))
+        Assert.ThrowsAny<Exception>(() => Task.Run(() => client.ParseByString("猫")).Wait(5000));
     }
 
     [Fact]

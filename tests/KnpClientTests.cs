@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrainChild.Nlp.Tests
@@ -41,7 +42,16 @@ namespace BrainChild.Nlp.Tests
         Assert.Equal(2, both.Count(line => line == "EOS"));
         Assert.Equal(dog[0], both[both.Length - 2]);
         Assert.Equal(new[] { "# S-ID:3", "* -1D", "+ -1D", dog[0], "EOS" }, remote.ParseByString(dog));
+        remote.Dispose();
+        Assert.Same(local, Knp.Client.CreateLocalServer(port, KnpPath));
       }
+    }
+
+    [Fact]
+    public void ParseByStringThrowsWhenServerClosesEarly()
+    {
+      using(var client = Knp.Client.ConnectRemoteServer("localhost", JumanClientTests.ClosingServer()))
+        Assert.ThrowsAny<Exception>(() => Task.Run(() => client.ParseByString(dog)).Wait(5000));
     }
 
     [Fact]

@@ -38,6 +38,8 @@ namespace BrainChild.Nlp.Tests
       {
         Assert.NotSame(client, next);
         Assert.Equal("# S-ID:1", next.ParseByString("猫が好きだ。")[0]);
+        client.Dispose();
+        Assert.Same(next, Knp.LocalCombinedClient.CreateInstance());
       }
     }
   }

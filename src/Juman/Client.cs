@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 namespace BrainChild.Nlp.Juman
 {
@@ -165,9 +166,10 @@ namespace BrainChild.Nlp.Juman
         }
       }
       
-      if(localServer != null)
+      if(localServer == this)
       {
-        // Clearing the shared instance lets the next CreateLocalServer start a new process.
+        // Clearing the shared instance, when it is this one, lets the next CreateLocalServer start a
+        // new process.
         localServer = null;
       }
     }
@@ -186,6 +188,7 @@ namespace BrainChild.Nlp.Juman
     /// </summary>
     /// <param name="portNumber">ポート番号です。</param>
     /// <returns>生成したインスタンスを返却します。</returns>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static Client CreateLocalServer(uint portNumber, string jumanPath = null)
     {
       if(Client.localServer == null)
@@ -237,6 +240,8 @@ namespace BrainChild.Nlp.Juman
       var itr = string.Empty;
       // The vertical-tab terminator line ends the loop and is not included in the result.
       while((itr = clientReader.ReadLine()) != "\v"){
+        // The server closed the stream before its end line.
+        if(itr == null) throw new EndOfStreamException();
         results.Add(itr);
       }
       
@@ -266,6 +271,7 @@ namespace BrainChild.Nlp.Juman
       
       var itr = string.Empty;
       while((itr = clientReader.ReadLine()) != "\v"){
+        if(itr == null) throw new EndOfStreamException();
         results.Add(itr);
       }
       
@@ -294,6 +300,7 @@ namespace BrainChild.Nlp.Juman
       
       var itr = string.Empty;
       while((itr = clientReader.ReadLine()) != "\v"){
+        if(itr == null) throw new EndOfStreamException();
         results.Add(itr);
       }
       

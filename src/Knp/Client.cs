@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 namespace BrainChild.Nlp.Knp
 {
@@ -180,9 +181,10 @@ namespace BrainChild.Nlp.Knp
         }
       }
       
-      if(localServer != null)
+      if(localServer == this)
       {
-        // Clearing the shared instance lets the next CreateLocalServer start a new process.
+        // Clearing the shared instance, when it is this one, lets the next CreateLocalServer start a
+        // new process.
         localServer = null;
       }
     }
@@ -201,6 +203,7 @@ namespace BrainChild.Nlp.Knp
     /// </summary>
     /// <param name="portNumber">ポート番号です。</param>
     /// <returns>生成したインスタンスを返却します。</returns>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static Client CreateLocalServer(uint portNumber, string knpPath = null, string jumanPath = null)
     {
       if(Client.localServer == null)
@@ -246,6 +249,8 @@ namespace BrainChild.Nlp.Knp
       {
         var itr = string.Empty;
         while((itr = clientReader.ReadLine()) != "EOS"){
+          // The server closed the stream before its end line.
+          if(itr == null) throw new EndOfStreamException();
           results.Add(itr);
         }
       
@@ -273,6 +278,7 @@ namespace BrainChild.Nlp.Knp
       {
         var itr = string.Empty;
         while((itr = clientReader.ReadLine()) != "EOS"){
+          if(itr == null) throw new EndOfStreamException();
           results.Add(itr);
         }
       

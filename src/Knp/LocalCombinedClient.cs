@@ -1,5 +1,6 @@
 using System;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 namespace BrainChild.Nlp.Knp
 {
@@ -44,6 +45,7 @@ namespace BrainChild.Nlp.Knp
         /// <param name="knpPath">knpファイルを含むディレクトリへのパスです。</param>
         /// <param name="jumanPortNumber">Jumanサーバが通信に使用するポート番号です。</param>
         /// <param name="knpPortNumber">KNPサーバが通信に使用するポート番号です。</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static LocalCombinedClient CreateInstance(string jumanPath = null, string knpPath = null, uint? jumanPortNumber = null, uint? knpPortNumber = null)
         {
             // Only the first call's paths and ports are used; later calls return the existing pair
@@ -69,8 +71,10 @@ namespace BrainChild.Nlp.Knp
                 knpClient.Dispose();
                 knpClient = null;
             }
-            // Clearing the static field lets the next CreateInstance start a fresh pair.
-            instance = null;
+            // Clearing the static field, when it holds this instance, lets the next CreateInstance
+            // start a fresh pair.
+            if (instance == this)
+                instance = null;
         }
 
         /// <summary>
