@@ -1,5 +1,4 @@
 using System;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 namespace BrainChild.Nlp.Knp
@@ -50,7 +49,7 @@ namespace BrainChild.Nlp.Knp
         {
             // Only the first call's paths and ports are used; later calls return the existing pair
             // and ignore their arguments. Ports default to 1117 for Juman and 1118 for KNP.
-            if (    instance == null)
+            if (instance == null)
                 instance = new LocalCombinedClient(jumanPath, knpPath, jumanPortNumber ?? 1117, knpPortNumber ?? 1118);
 
             return instance;
@@ -94,7 +93,7 @@ namespace BrainChild.Nlp.Knp
         {
             // Juman's analysis lines are fed to KNP as its input, so Juman must run first.
             var anas = this.jumanClient.ParseByString(text);
-            return  this.knpClient.ParseByString(anas);
+            return this.knpClient.ParseByString(anas);
         }
 
         /// <summary>
